@@ -1,4 +1,3 @@
-using Act.Framework.SupplementalFiles;
 using Act.Framework.Synchronization;
 using Act.Framework.Zip;
 using System;

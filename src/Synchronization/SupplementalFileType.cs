@@ -1,0 +1,7 @@
+namespace Act.Framework.Synchronization.Utils
+{
+    internal enum SupplementalFileType
+    {
+        Backup
+    }
+}

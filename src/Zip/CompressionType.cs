@@ -1,0 +1,8 @@
+namespace Act.Framework.Zip
+{
+    internal enum CompressionType
+    {
+        Store,
+        Normal
+    }
+}
