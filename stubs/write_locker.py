@@ -6,7 +6,8 @@ Usage: write_locker.py LOCKER STRING1 ... STRING8 [SUPPLEMENTAL_FILE ...]"""
 import struct, sys
 
 def string(text):
-    data, n, prefix = text.encode("utf-8"), len(text.encode("utf-8")), b""
+    data = text.encode("utf-8")
+    n, prefix = len(data), b""
     while n >= 0x80:
         prefix, n = prefix + bytes([n & 0x7F | 0x80]), n >> 7
     return prefix + bytes([n]) + data
