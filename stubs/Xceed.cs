@@ -55,7 +55,10 @@ namespace Xceed.FileSystem
         {
             var folder = new AbstractFolder { Archive = Archive, Name = Name + name + "/" };
             if (Archive.Zip[folder.Name] == null)
-                Add(name + "/", false, null, null, zip => zip.AddDirectoryByName(folder.Name));
+            {
+                Archive.Zip.AddDirectoryByName(folder.Name);
+                Archive.Changed(null, null);
+            }
             return folder;
         }
 
