@@ -14,10 +14,11 @@ namespace Act.Framework.SyncCreation.Elevator
             RDBPackager rdbp = new RDBPackager();
             try
             {
-                rdbp.PackageRemoteDatabase(lockerFile);
+                Environment.ExitCode = rdbp.PackageRemoteDatabase(lockerFile) ? 0 : 1;
             }
             catch (Exception ex)
             {
+                Environment.ExitCode = 1;
                 EventLog.WriteEntry("ActSyncCreationElevator", String.Format("Problem was {0} - {1}", ex.Message, lockerFile), EventLogEntryType.Information);
             }
         }

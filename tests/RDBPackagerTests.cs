@@ -1,5 +1,6 @@
 using Ionic.Zip;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -94,6 +95,11 @@ namespace Act.Framework.SyncCreation.Elevator.Tests
         public void AMissingLockerFileFailsWithoutThrowing()
         {
             Assert.False(new RDBPackager().PackageRemoteDatabase(Locker));
+            using (var program = Process.Start(new ProcessStartInfo(typeof(RDBPackager).Assembly.Location, Locker) { UseShellExecute = false }))
+            {
+                program.WaitForExit();
+                Assert.Equal(1, program.ExitCode);
+            }
         }
     }
 }
