@@ -31,22 +31,22 @@ namespace Act.Framework.SyncCreation.Elevator
             {
                 string zipFile, password, childDBName, childDBPhysicalName, sharedRemoteDBTempFolder, attachments, folderListManifest, folderPathManifest;
                 List<string> supples = new List<string>();
-                using (var eddi = new BinaryReader(File.OpenRead(fileName)))
+                using (var reader = new BinaryReader(File.OpenRead(fileName)))
                 {
-                    zipFile = eddi.ReadString(); //zipFile
-                    password = eddi.ReadString(); //password
+                    zipFile = reader.ReadString(); //zipFile
+                    password = reader.ReadString(); //password
                     if (string.Compare(password, CRDBNOP, true) == 0)
                         password = null;
-                    childDBName = eddi.ReadString(); //childDBName
-                    childDBPhysicalName = eddi.ReadString(); //childDBPhysicalName
-                    sharedRemoteDBTempFolder = eddi.ReadString(); //sharedRemoteDBTempFolder
-                    attachments = eddi.ReadString(); //attachments
-                    folderListManifest = eddi.ReadString(); //folderListManifest
-                    folderPathManifest = eddi.ReadString(); //folderPathManifest
-                    var supplesCount = eddi.ReadInt32();
+                    childDBName = reader.ReadString(); //childDBName
+                    childDBPhysicalName = reader.ReadString(); //childDBPhysicalName
+                    sharedRemoteDBTempFolder = reader.ReadString(); //sharedRemoteDBTempFolder
+                    attachments = reader.ReadString(); //attachments
+                    folderListManifest = reader.ReadString(); //folderListManifest
+                    folderPathManifest = reader.ReadString(); //folderPathManifest
+                    var supplesCount = reader.ReadInt32();
                     for (var k = 0; k < supplesCount; k++)
                     {
-                        supples.Add(eddi.ReadString());
+                        supples.Add(reader.ReadString());
                     }
                 }
                 EventLog.WriteEntry("ActSyncCreationElevator", $"Packaging Child From Disk File {DBREMOTELOCKERFILE}", EventLogEntryType.Information);
