@@ -30,7 +30,7 @@ namespace Act.Framework.SyncCreation.Elevator
             try
             {
                 string zipFile, password, childDBName, childDBPhysicalName, sharedRemoteDBTempFolder, attachments, folderListManifest, folderPathManifest;
-                List<string> supples = new List<string>();
+                List<string> supplementalFiles = new List<string>();
                 using (var reader = new BinaryReader(File.OpenRead(fileName)))
                 {
                     zipFile = reader.ReadString(); //zipFile
@@ -43,14 +43,14 @@ namespace Act.Framework.SyncCreation.Elevator
                     attachments = reader.ReadString(); //attachments
                     folderListManifest = reader.ReadString(); //folderListManifest
                     folderPathManifest = reader.ReadString(); //folderPathManifest
-                    var supplesCount = reader.ReadInt32();
-                    for (var k = 0; k < supplesCount; k++)
+                    var supplementalFileCount = reader.ReadInt32();
+                    for (var k = 0; k < supplementalFileCount; k++)
                     {
-                        supples.Add(reader.ReadString());
+                        supplementalFiles.Add(reader.ReadString());
                     }
                 }
                 EventLog.WriteEntry("ActSyncCreationElevator", $"Packaging Child From Disk File {DBREMOTELOCKERFILE}", EventLogEntryType.Information);
-                ok = PackageTheChild(zipFile, password, childDBName, childDBPhysicalName, sharedRemoteDBTempFolder, attachments, folderListManifest, folderPathManifest, supples.ToArray());
+                ok = PackageTheChild(zipFile, password, childDBName, childDBPhysicalName, sharedRemoteDBTempFolder, attachments, folderListManifest, folderPathManifest, supplementalFiles.ToArray());
                 EventLog.WriteEntry("ActSyncCreationElevator", $"The Child Has Been Packaged From Disk File {DBREMOTELOCKERFILE}", EventLogEntryType.Information);
             }
             catch (Exception ex)
@@ -76,7 +76,7 @@ namespace Act.Framework.SyncCreation.Elevator
             return ok;
         }
 
-        private bool PackageTheChild(string zipFile, string password, string childDBName, string childDBPhysicalName, string sharedRemoteDBTempFolder, string attachments, string folderListManifest, string folderPathManifest, string[] supples)
+        private bool PackageTheChild(string zipFile, string password, string childDBName, string childDBPhysicalName, string sharedRemoteDBTempFolder, string attachments, string folderListManifest, string folderPathManifest, string[] supplementalFiles)
         {
             EventLog.WriteEntry("ActSyncCreationElevator", "Packing Begins: " + zipFile, EventLogEntryType.Information);
             bool ok = false;
@@ -133,10 +133,10 @@ namespace Act.Framework.SyncCreation.Elevator
                         }
                         else
                         {
-                            foreach (var file in supples)
+                            foreach (var file in supplementalFiles)
                             {
-                                var fasd = new DiskFile(file);
-                                fasd.CopyTo(zpe.ZipEvents, zpe.ZipEventsArgument, sup, true);
+                                var supplementalFile = new DiskFile(file);
+                                supplementalFile.CopyTo(zpe.ZipEvents, zpe.ZipEventsArgument, sup, true);
                             }
                         }
                     }
