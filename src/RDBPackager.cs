@@ -26,12 +26,11 @@ namespace Act.Framework.SyncCreation.Elevator
         {
             EventLog.WriteEntry("ActSyncCreationElevator", $"PackageRemoteDatabase - {lockerFile}", EventLogEntryType.Information);
             bool ok = false;
-            string fileName = lockerFile;
             try
             {
                 string zipFile, password, childDBName, childDBPhysicalName, sharedRemoteDBTempFolder, attachments, folderListManifest, folderPathManifest;
                 List<string> supplementalFiles = new List<string>();
-                using (var reader = new BinaryReader(File.OpenRead(fileName)))
+                using (var reader = new BinaryReader(File.OpenRead(lockerFile)))
                 {
                     zipFile = reader.ReadString(); //zipFile
                     password = reader.ReadString(); //password
@@ -60,12 +59,12 @@ namespace Act.Framework.SyncCreation.Elevator
             }
             finally
             {
-                if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName))
+                if (!string.IsNullOrEmpty(lockerFile) && File.Exists(lockerFile))
                 {
                     try
                     {
                         EventLog.WriteEntry("ActSyncCreationElevator", $"Removing Locker File", EventLogEntryType.Information);
-                        File.Delete(fileName);
+                        File.Delete(lockerFile);
                     }
                     catch (Exception ex)
                     {
@@ -88,7 +87,6 @@ namespace Act.Framework.SyncCreation.Elevator
             string logFile = childDBPhysicalName + LOGFILEEXT;
             string dataFilePath = Path.Combine(sharedRemoteDBTempFolder, dataFile);
             string logFilePath = Path.Combine(sharedRemoteDBTempFolder, logFile);
-            string entryName = attachments;
             var paths = folderPathManifest.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             try
             {
@@ -98,13 +96,13 @@ namespace Act.Framework.SyncCreation.Elevator
                 ZipManager.SetComment(archive, "Packaging remote database " + childDBName + " at " + DateTime.UtcNow.ToShortDateString());
                 zpe = new ZipProgressEvents(false, null, 0f, 100f);
                 archive.TempFolder = new DiskFolder(tempPath);
-                using (var x = new AutoBatchUpdate(archive, zpe.ZipEvents, zpe.ZipEventsArgument))
+                using (new AutoBatchUpdate(archive, zpe.ZipEvents, zpe.ZipEventsArgument))
                 {
                     if (password != null && string.Compare(password, CRDBNOP, true) != 0)
                         ZipManager.AddFileString(archive, "The file is password protected", RDBPASSWORDPROTECTEDENTRY, null, null, true, string.Empty);
                     ZipManager.AddFileString(archive, "RemoteDatabaseManifest:" + childDBName, REMOTEDBENTRY, null, null, true, string.Empty);
                     ZipManager.AddFileString(archive, UNICODEFILE, UNICODEFILE, null, null, true, UNICODEFILE);
-                    ZipManager.AddFileString(archive, folderListManifest.ToString(), REMOTEDBDATASTOREFOLDERS, null, null, true, string.Empty);
+                    ZipManager.AddFileString(archive, folderListManifest, REMOTEDBDATASTOREFOLDERS, null, null, true, string.Empty);
                     ZipManager.SetCompressionLevel(archive, CompressionType.Normal);
                     if (!string.IsNullOrEmpty(dataFilePath))
                     {
@@ -127,7 +125,7 @@ namespace Act.Framework.SyncCreation.Elevator
                     {
                         var folderName = Path.GetFileName(path);
                         sup = archive.CreateFolder(folderName);
-                        if (string.Compare(path, entryName) != 0)
+                        if (string.Compare(path, attachments) != 0)
                         {
                             ZipManager.CopyFolderStructures(new DiskFolder(path), sup, zpe, false);
                         }
