@@ -31,16 +31,16 @@ namespace Act.Framework.SyncCreation.Elevator.Tests
                 File.WriteAllText(Path.Combine(temp, "CHILD.ADF"), "data");
             File.WriteAllText(Path.Combine(temp, "CHILD.ALF"), "log");
             File.WriteAllText(Path.Combine(docs, "Sub", "note.txt"), "note");
-            var supples = new[] { "a.txt", "b.txt", "unlisted.txt" }.Select(n => Path.Combine(attachments, n)).ToArray();
-            foreach (var file in supples)
+            var supplementalFiles = new[] { "a.txt", "b.txt", "unlisted.txt" }.Select(n => Path.Combine(attachments, n)).ToArray();
+            foreach (var file in supplementalFiles)
                 File.WriteAllText(file, file);
             using (var writer = new BinaryWriter(File.Create(Locker)))
             {
                 foreach (var s in new[] { ZipPath, password, "Child Database", "CHILD", temp, attachments, "Docs|Attachments", docs + Environment.NewLine + attachments })
                     writer.Write(s);
                 writer.Write(2);
-                writer.Write(supples[0]);
-                writer.Write(supples[1]);
+                writer.Write(supplementalFiles[0]);
+                writer.Write(supplementalFiles[1]);
             }
             return new RDBPackager().PackageRemoteDatabase(Locker);
         }
